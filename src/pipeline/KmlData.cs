@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Drawing;
 using System.Linq;
 using System.Xml.Linq;
@@ -37,18 +38,16 @@ internal sealed class KmlData : Data {
 
     private Point _GetLocation(string text)
     {
-        // Expects "a,b[,c]"; a third value, such as altitude, is ignored. The first value is
-        // passed as latitude.
+        // Expects a KML tuple "longitude,latitude[,altitude]"; the altitude is ignored.
         string[] coords = text.Split(',');
-        double lat = Double.Parse(coords[0], NUMBER_FORMAT);
-        double lon = Double.Parse(coords[1], NUMBER_FORMAT);
+        double lat = Double.Parse(coords[1], NUMBER_FORMAT);
+        double lon = Double.Parse(coords[0], NUMBER_FORMAT);
         return Point.Create(Engine, lat, lon);
     }
     private Point[] _GetPoints(string text)
     {
-        // Splits on single spaces only, so repeated spaces or newlines between tuples produce
-        // entries that fail to parse.
-        string[] locations = text.Split(' ');
+        // Tuples are separated by any white space, often over several lines.
+        string[] locations = text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
         Point[] result = new Point[locations.Length];
         for (int n = 0; n < result.Length; ++n) {
             result[n] = _GetLocation(locations[n]);
@@ -154,8 +153,8 @@ internal sealed class KmlData : Data {
                     // Относительный путь? то относим его к главному файлу
                     if (0 != result.IconPath.Length)
                         if (false == (result.IconPath.StartsWith(":/") || ":\\" == result.IconPath.Substring(1, 2)))
-                            result.IconPath = Engine.KmlPath.Substring(0, Engine.KmlPath.LastIndexOf('\\')+1)
-                                + result.IconPath.Replace('/', '\\');
+                            result.IconPath = Engine.KmlPath.Substring(0, Engine.KmlPath.LastIndexOf(Path.DirectorySeparatorChar)+1)
+                                + result.IconPath.Replace('/', Path.DirectorySeparatorChar);
                 }
             }
         }

@@ -54,7 +54,7 @@ internal sealed class Layer : Control, IPluginCustomDrawLayer, ILayer, IChildCon
     public void Draw(IMapDevice device)
     {
         // всегда выводить только на экран, иначе выходить
-        if (device.Type != DeviceType.DeviceScreen)
+        if (device.Type != DeviceType.DeviceTypeWindow)
             return;
 
         IMapRect visible_area = Data.Engine.Map.GetMapVisibleRect();
