@@ -72,7 +72,9 @@ namespace pipeline
                     // At least two entries are needed; a lone null or a single point draws
                     // nothing.
                     if (points.Length > 1) {
-                        painter.Pen.Color = Color.FromArgb(style.LineColor);
+                        // KML writes a colour as aabbggrr.
+                        Color color = Color.FromArgb(style.LineColor);
+                        painter.Pen.Color = Color.FromArgb(color.A, color.B, color.G, color.R);
                         painter.Pen.Width = (float)style.LineWidth;
                         painter.Pen.DashStyle = (System.Drawing.Drawing2D.DashStyle)style.LinePen;
                         List<IDevPoint> current = null;
