@@ -47,7 +47,7 @@ internal class JsonApi {
                 string responce = result.Result;
                 StreamWriter writer = result.AsyncState as StreamWriter;
                 writer.WriteLine(responce);
-                writer.FlushAsync();
+                writer.Flush();
             };
 
             Action<StreamWriter, string> rpc = (writer, line) => {

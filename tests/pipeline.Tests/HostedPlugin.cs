@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -103,16 +104,17 @@ namespace pipeline.Tests {
             _writer = new StreamWriter(_client.GetStream(), new UTF8Encoding(false)) { AutoFlush = true };
         }
 
-        public JObject Send(string line)
+        /// <summary>Sends the lines in one write, then reads a response for each.</summary>
+        public JObject[] Send(params string[] lines)
         {
-            _writer.WriteLine(line);
-            return JObject.Parse(_reader.ReadLine());
+            _writer.Write(string.Join("\n", lines) + "\n");
+            return lines.Select(line => JObject.Parse(_reader.ReadLine())).ToArray();
         }
 
         public JObject Request(string method, params object[] args)
         {
             var request = new JObject { { "jsonrpc", "2.0" }, { "method", method }, { "params", new JArray(args) }, { "id", ++_id } };
-            return Send(request.ToString(Newtonsoft.Json.Formatting.None));
+            return Send(request.ToString(Newtonsoft.Json.Formatting.None))[0];
         }
 
         /// <summary>The result of a call that must succeed.</summary>
