@@ -1,6 +1,7 @@
 // Stand-in for the Grym map host's start: loads the plug-in as the host does and takes typed
 // commands: options, hide, show, quit.
 using System;
+using System.Threading;
 using GrymCore;
 
 namespace GrymHost {
@@ -23,7 +24,7 @@ namespace GrymHost {
             while ((command = Console.ReadLine()) != null && command.Trim() != "quit") {
                 try {
                     switch (command.Trim()) {
-                        case "options": Console.WriteLine(plugin.OptionDialog()); break;
+                        case "options": Console.WriteLine(FinalizerPasses.During(plugin.OptionDialog)); break;
                         case "hide": baseView.Map.Show(false); break;
                         case "show": baseView.Map.Show(true); break;
                         default: Console.WriteLine("commands: options, hide, show, quit"); break;
@@ -32,7 +33,37 @@ namespace GrymHost {
                     Console.WriteLine(e.Message);
                 }
             }
-            plugin.Terminate();
+            FinalizerPasses.During(plugin.Terminate);
+        }
+    }
+
+    /// <summary>Stopping the plug-in's service makes two threads wait for pending finalizers at once
+    /// (the caller and the service's own); Mono wakes one waiter per finalizer pass, so passes are
+    /// requested until the call returns.</summary>
+    public static class FinalizerPasses {
+        public static T During<T>(Func<T> call)
+        {
+            var done = new ManualResetEvent(false);
+            ThreadPool.QueueUserWorkItem(state => {
+                while (!done.WaitOne(100)) {
+                    new Finalizable();
+                    GC.Collect();
+                }
+            });
+            try {
+                return call();
+            } finally {
+                done.Set();
+            }
+        }
+
+        public static void During(Action call)
+        {
+            During(() => { call(); return 0; });
+        }
+
+        private sealed class Finalizable {
+            ~Finalizable() { }
         }
     }
 }

@@ -36,7 +36,7 @@ namespace pipeline.Tests {
 
         public void Dispose()
         {
-            Plugin.Terminate();
+            FinalizerPasses.During(Plugin.Terminate);
         }
 
         public static void SetRegistry(string kmlPath, int port)
