@@ -116,6 +116,8 @@ namespace pipeline
             {
                 if (_api != null)
                     _api.Stop();
+                // A new service, since the stopped one's thread still calls its Stop on the way out.
+                _api = new JsonApi();
                 _Run();
             }
 
