@@ -7,8 +7,19 @@ using Xunit;
 
 namespace pipeline.Tests {
     public class OptionsTests {
-        /// <summary>Opens the options dialog, fills it in once it shows and closes it with OK.</summary>
+        /// <summary>Opens the options dialog on an STA thread, as the host's is, fills it in once it
+        /// shows and closes it with OK.</summary>
         private static bool ShowOptions(HostedPlugin host, string kmlPath, int port)
+        {
+            bool result = false;
+            var thread = new Thread(() => result = ShowOptionsHere(host, kmlPath, port));
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            return result;
+        }
+
+        private static bool ShowOptionsHere(HostedPlugin host, string kmlPath, int port)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (sender, e) => {
