@@ -76,11 +76,11 @@ namespace GrymHost {
         private readonly IMapRect _visible;
         private readonly double _metresPerPixel;
 
-        public Device(int safeDC, IMapRect visible, double metresPerPixel)
+        public Device(int safeDC, IMapRect visible)
         {
             SafeDC = safeDC;
             _visible = visible;
-            _metresPerPixel = metresPerPixel;
+            _metresPerPixel = visible.Width / Map.Width;
         }
 
         public DeviceType Type { get { return DeviceType.DeviceTypeWindow; } }
@@ -160,7 +160,7 @@ namespace GrymHost {
                 graphics.Clear(Color.White);
                 IntPtr hdc = graphics.GetHdc();
                 try {
-                    var device = new Device(LowHdc.From(hdc), GetMapVisibleRect(), _MetresPerPixel);
+                    var device = new Device(LowHdc.From(hdc), GetMapVisibleRect());
                     foreach (ILayer layer in _layers)
                         if (layer.CheckVisible(_scale, DeviceType.DeviceTypeWindow))
                             ((IPluginCustomDrawLayer)layer).Draw(device);

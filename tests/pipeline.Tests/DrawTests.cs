@@ -30,17 +30,17 @@ namespace pipeline.Tests {
                 using (var client = new RpcClient(host.Port))
                     client.Call("Navigate", 55.75, 37.62, 100000);
                 IMapRect visible = host.View.Map.GetMapVisibleRect();
-                Point marker = Pixel(visible, HostedPlugin.Local(55.75, 37.60));
-                Point fileIcon = Pixel(visible, HostedPlugin.Local(55.75, 37.64));
-                Point line = Pixel(visible, HostedPlugin.Local(55.74, 37.565));
+                IDevPoint marker = Pixel(visible, HostedPlugin.Local(55.75, 37.60));
+                IDevPoint fileIcon = Pixel(visible, HostedPlugin.Local(55.75, 37.64));
+                IDevPoint line = Pixel(visible, HostedPlugin.Local(55.74, 37.565));
                 // The out-and-back line leaves through the right edge and comes back through the top one.
                 IMapPoint a = HostedPlugin.Local(55.76, 37.70), b = HostedPlugin.Local(55.83, 37.75), c = HostedPlugin.Local(55.785, 37.67);
                 double t1 = (visible.MaxX - a.X) / (b.X - a.X), t2 = (visible.MaxY - b.Y) / (c.Y - b.Y);
-                Point chord = Pixel(visible, new GrymHost.MapPoint {
+                IDevPoint chord = Pixel(visible, new GrymHost.MapPoint {
                     X = (a.X + t1 * (b.X - a.X) + b.X + t2 * (c.X - b.X)) / 2,
                     Y = (a.Y + t1 * (b.Y - a.Y) + b.Y + t2 * (c.Y - b.Y)) / 2
                 });
-                Point clipped = Pixel(visible, new GrymHost.MapPoint { X = a.X + t1 / 2 * (b.X - a.X), Y = a.Y + t1 / 2 * (b.Y - a.Y) });
+                IDevPoint clipped = Pixel(visible, new GrymHost.MapPoint { X = a.X + t1 / 2 * (b.X - a.X), Y = a.Y + t1 / 2 * (b.Y - a.Y) });
 
                 using (var image = new Bitmap(GrymHost.Map.ImageFile)) {
                     Assert.True(image.GetPixel(marker.X, marker.Y).R > 150 && image.GetPixel(marker.X, marker.Y).G < 100);
@@ -103,10 +103,9 @@ namespace pipeline.Tests {
             Assert.False(data.GetStyle(data.Find("p0")).LabelVisible);
         }
 
-        private static Point Pixel(IMapRect visible, IMapPoint local)
+        private static IDevPoint Pixel(IMapRect visible, IMapPoint local)
         {
-            double perPixel = visible.Width / GrymHost.Map.Width;
-            return new Point((int)Math.Round((local.X - visible.MinX) / perPixel), (int)Math.Round((visible.MaxY - local.Y) / perPixel));
+            return new GrymHost.Device(0, visible).MapToDevice(local);
         }
 
         /// <summary>Whether the area holds any pixel that is not white.</summary>
