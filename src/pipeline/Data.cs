@@ -134,8 +134,7 @@ internal abstract class Data {
         get {
             // кеширование идентификаторов
             if (null == _contentIds) {
-                // Computed once and cached; it is not recomputed after a reload unless a subclass
-                // overrides this property.
+                // Computed once per document and cached; Load clears it.
                 _contentIds = Find()
                     .Where(x => null != GetId(x))
                     .Select(x => GetId(x).Value)
@@ -185,8 +184,9 @@ internal abstract class Data {
         // An empty or whitespace-only string reloads the file from KmlPath instead of parsing
         // text.
         _xml = (xml.Length == 0)? XDocument.Load(_engine.KmlPath) : XDocument.Parse(xml);
-        // The index must be rebuilt before the map redraws, or Draw would read elements from the
-        // previous document.
+        // The ids and the index must be rebuilt before the map redraws, or Draw would read elements
+        // from the previous document.
+        _contentIds = null;
         _Init();
         _engine.Map.Invalidate(true);
     }
@@ -260,8 +260,8 @@ internal abstract class Data {
     private void _Init()
     {
         _content.Clear();
-        // Builds an id-to-element index; Add throws if two elements in the document share an id
-        // from the list.
+        // Builds an id-to-element index; of two elements that share an id from the list, the later
+        // one is kept.
         if (0 == ContentIds.Length) return;
 
         XAttribute attr = null;
@@ -269,7 +269,7 @@ internal abstract class Data {
         // attr is captured by the filter lambda and read in the loop body, which works because
         // Where yields each element right after testing it.
         foreach (XElement element in Find().Where(x => null != (attr = GetId(x)) && search.Contains(attr.Value))) {
-            _content.Add(attr.Value, element);
+            _content[attr.Value] = element;
         }
     }
 }

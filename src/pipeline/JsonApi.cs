@@ -26,7 +26,7 @@ internal class JsonApi {
         var srv = new BackgroundWorker();
 
         // Listener, layer and adapter are all created on the worker thread; any failure there
-        // leaves the service unstarted and returns quietly.
+        // releases the listener, leaves the service unstarted and returns quietly.
         srv.DoWork += (owner, args) => {
             // https://docs.microsoft.com/ru-ru/dotnet/framework/network-programming/tcp-listener
             try {
@@ -36,6 +36,7 @@ internal class JsonApi {
                 _adapter = new ApiAdapter(_layer.Data);
                 _started = true;
             } catch {
+                if (null != _server) _server.Stop();
                 return;
             }
 
@@ -46,8 +47,10 @@ internal class JsonApi {
                 var result = state as JsonRpcStateAsync;
                 string responce = result.Result;
                 StreamWriter writer = result.AsyncState as StreamWriter;
-                writer.WriteLine(responce);
-                writer.Flush();
+                lock (writer) {
+                    writer.WriteLine(responce);
+                    writer.Flush();
+                }
             };
 
             Action<StreamWriter, string> rpc = (writer, line) => {
@@ -76,9 +79,13 @@ internal class JsonApi {
                         }
                     }
                 }
+                // A client that drops or resets its connection ends only its own session.
+                catch (IOException) {
+                    continue;
+                }
                 catch {
-                    // Any socket or processing error shuts the server down for good instead of
-                    // waiting for a new client.
+                    // Any other socket or processing error shuts the server down for good instead
+                    // of waiting for a new client.
                     Stop();
                     return; // отмена обработки по ошибке
                 }

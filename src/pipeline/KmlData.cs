@@ -152,7 +152,7 @@ internal sealed class KmlData : Data {
 
                     // Относительный путь? то относим его к главному файлу
                     if (0 != result.IconPath.Length)
-                        if (false == (result.IconPath.StartsWith(":/") || ":\\" == result.IconPath.Substring(1, 2)))
+                        if (false == (result.IconPath.StartsWith(":/") || 1 == result.IconPath.IndexOf(":\\") || result.IconPath.Contains("://")))
                             result.IconPath = Engine.KmlPath.Substring(0, Engine.KmlPath.LastIndexOf(Path.DirectorySeparatorChar)+1)
                                 + result.IconPath.Replace('/', Path.DirectorySeparatorChar);
                 }

@@ -86,7 +86,7 @@ namespace pipeline
             bool result = false;
             if (frm.KmlPath != _engine.KmlPath)
             {
-                // A path that does not load as XML clears the engine path and returns before the
+                // A path that does not load as XML keeps the stored path and returns before the
                 // port is compared, so nothing from this dialog is saved.
                 try
                 {
@@ -96,7 +96,7 @@ namespace pipeline
                 }
                 catch (Exception)
                 {
-                    _engine.KmlPath = string.Empty;
+                    _engine.KmlPath = _regKey.GetValue("kmlpath", string.Empty) as string;
                     return false;
                 }
                 _engine.KmlPath = frm.KmlPath;

@@ -50,7 +50,7 @@ namespace pipeline
                 // Re-encoding as PNG gives the factory a single format whatever the source bitmap
                 // was.
                 bmp.Save(stream, ImageFormat.Png);
-                return Factory.CreateRasterFromMemory(stream.GetBuffer());
+                return Factory.CreateRasterFromMemory(stream.ToArray());
             }
         }
         public string CityName { get { return _cityName; } }

@@ -125,12 +125,13 @@ namespace pipeline
                         }
                     }
                     // The label font is built from the GDI font handle the style exposes.
-                    System.Drawing.Font font = Font.FromHfont((IntPtr)style.LabelFont.hFont);
-                    painter.Draw(
-                        device.MapToDevice(anchor.Local),
-                        label.Text,
-                        font
-                    );
+                    using (System.Drawing.Font font = Font.FromHfont((IntPtr)style.LabelFont.hFont)) {
+                        painter.Draw(
+                            device.MapToDevice(anchor.Local),
+                            label.Text,
+                            font
+                        );
+                    }
                 }
             }
         }

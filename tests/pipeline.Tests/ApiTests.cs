@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 using System.Xml.Linq;
 using GrymCore;
 using Newtonsoft.Json.Linq;
@@ -112,6 +114,15 @@ namespace pipeline.Tests {
                 Assert.Null(pipelined[1]["error"]);
                 Assert.NotNull(client.Request("SetStyle", "missing", "red")["error"]);
                 Assert.Equal("red", (string)client.Call("GetStyle", "p1"));
+            }
+            Assert.Equal(3, _api.Call("GetElements").Count());
+
+            // A client that resets its connection mid-request leaves the service to the next one.
+            using (var dropped = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
+                dropped.Connect("127.0.0.1", _api.Host.Port);
+                dropped.Send(new byte[] { (byte)'{' });
+                Thread.Sleep(200);
+                dropped.LingerState = new LingerOption(true, 0);
             }
             Assert.Equal(3, _api.Call("GetElements").Count());
         }

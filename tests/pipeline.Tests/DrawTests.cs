@@ -82,16 +82,20 @@ namespace pipeline.Tests {
         }
 
         [Fact]
-        public void KmlStylesGiveTheIdLineColourAndWidthAndLabelVisibility()
+        public void KmlStylesGiveTheIdIconLineColourAndWidthAndLabelVisibility()
         {
             KmlData data = Load(
                 "<Style id=\"s\"><LineStyle><color>ff0000ff</color><width>3</width></LineStyle><LabelStyle><visible>true</visible></LabelStyle></Style>" +
                 "<Style id=\"one\"><LabelStyle><visible>1</visible></LabelStyle></Style>" +
                 "<Style id=\"zero\"><LabelStyle><visible>0</visible></LabelStyle></Style>" +
+                "<Style id=\"short\"><IconStyle><Icon><href>a</href></Icon></IconStyle></Style>" +
+                "<Style id=\"web\"><IconStyle><Icon><href>http://example.org/a.png</href></Icon></IconStyle></Style>" +
                 "<Placemark id=\"hash\"><styleUrl>#s</styleUrl></Placemark>" +
                 "<Placemark id=\"plain\"><styleUrl>s</styleUrl></Placemark>" +
                 "<Placemark id=\"p1\"><styleUrl>#one</styleUrl></Placemark>" +
-                "<Placemark id=\"p0\"><styleUrl>#zero</styleUrl></Placemark>");
+                "<Placemark id=\"p0\"><styleUrl>#zero</styleUrl></Placemark>" +
+                "<Placemark id=\"toShort\"><styleUrl>#short</styleUrl></Placemark>" +
+                "<Placemark id=\"toWeb\"><styleUrl>#web</styleUrl></Placemark>");
 
             Data.Style style = data.GetStyle(data.Find("hash"));
             Assert.Equal("s", style.Id);
@@ -101,6 +105,9 @@ namespace pipeline.Tests {
             Assert.True(style.LabelVisible);
             Assert.True(data.GetStyle(data.Find("p1")).LabelVisible);
             Assert.False(data.GetStyle(data.Find("p0")).LabelVisible);
+            // An icon href is taken beside the KML file, unless it is a resource, a full path or a URL.
+            Assert.Equal(Path.Combine(Path.GetDirectoryName(data.Engine.KmlPath), "a"), data.GetStyle(data.Find("toShort")).IconPath);
+            Assert.Equal("http://example.org/a.png", data.GetStyle(data.Find("toWeb")).IconPath);
         }
 
         private static IDevPoint Pixel(IMapRect visible, IMapPoint local)

@@ -66,6 +66,9 @@ namespace pipeline.Tests {
                 Assert.False(ShowOptions(host, notXml, HostedPlugin.FreePort()));
                 Assert.Equal(kmlPath, HostedPlugin.GetRegistry("kmlpath"));
                 Assert.Equal(host.Port, HostedPlugin.GetRegistry("port"));
+                // The running service still saves to the stored file.
+                using (var client = new RpcClient(host.Port))
+                    client.Call("SaveData");
             }
         }
     }
