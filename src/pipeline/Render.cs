@@ -75,7 +75,7 @@ namespace pipeline
                         // KML writes a colour as aabbggrr.
                         Color color = Color.FromArgb(style.LineColor);
                         painter.Pen.Color = Color.FromArgb(color.A, color.B, color.G, color.R);
-                        painter.Pen.Width = (float)style.LineWidth;
+                        painter.Pen.Width = style.LineWidth;
                         painter.Pen.DashStyle = (System.Drawing.Drawing2D.DashStyle)style.LinePen;
                         List<IDevPoint> current = null;
                         List<List<IDevPoint>> lines = new List<List<IDevPoint>>(points.Length / 2);
@@ -125,7 +125,7 @@ namespace pipeline
                         }
                     }
                     // The label font is built from the GDI font handle the style exposes.
-                    using (System.Drawing.Font font = Font.FromHfont((IntPtr)style.LabelFont.hFont)) {
+                    using (Font font = Font.FromHfont((IntPtr)style.LabelFont.hFont)) {
                         painter.Draw(
                             device.MapToDevice(anchor.Local),
                             label.Text,
@@ -203,8 +203,8 @@ namespace pipeline
         {
             // Width and Height are ints, so halving truncates. A width of 5 moves X by 2.
             IDevPoint point = rectangle.Min;
-            point.X += (int)(rectangle.Width / 2);
-            point.Y += (int)(rectangle.Height / 2);
+            point.X += rectangle.Width / 2;
+            point.Y += rectangle.Height / 2;
             return point;
         }
 
@@ -309,13 +309,13 @@ namespace pipeline
         /// </summary>
         private IMapPoint[] _GetDrawPoints(Data.Point[] coordinates, IMapRect rectangle)
         {
-            List<Tuple<IMapPoint, int>> setted = new List<Tuple<IMapPoint, int>>(coordinates.Length);
+            List<Tuple<IMapPoint, int>> tagged = new List<Tuple<IMapPoint, int>>(coordinates.Length);
             for (int i = 0; i < coordinates.Length; i++) {
                 Data.Point point = coordinates[i];
                 bool inWindow = point.InRect(rectangle);
                 if (i == 0) {
                     if (inWindow) {
-                        setted.Add(Tuple.Create<IMapPoint, int>(
+                        tagged.Add(Tuple.Create<IMapPoint, int>(
                             point.Local, 0
                         ));
                     }
@@ -327,7 +327,7 @@ namespace pipeline
                     // Holds the nearest crossed edge, a second crossed edge (-1 if none), and the
                     // last measured distance. Distance is the mean of the segment start's
                     // distances to the edge's two ends.
-                    Tuple<int, int, double> iItem = Tuple.Create(-1, -1, double.MaxValue);
+                    Tuple<int, int, double> crossing = Tuple.Create(-1, -1, double.MaxValue);
                     for (int k = 0; k < _edges.Length; k++) {
                         if (_IsIntersects(_edges[k], segment)) {
                             double chordLength = _GetSegmentLength(Tuple.Create(
@@ -337,45 +337,45 @@ namespace pipeline
                                 _edges[k].Item2, segment.Item1
                             ));
                             double middle = (chordLength + chordLength2) / 2;
-                            if (middle < iItem.Item3) {
-                                iItem = Tuple.Create(
-                                    k, iItem.Item1 == -1 ? -1 : iItem.Item1, middle
+                            if (middle < crossing.Item3) {
+                                crossing = Tuple.Create(
+                                    k, crossing.Item1 == -1 ? -1 : crossing.Item1, middle
                                 );
                             } else {
-                                iItem = Tuple.Create(
-                                    iItem.Item1 == -1 ? k : iItem.Item1, k, middle
+                                crossing = Tuple.Create(
+                                    crossing.Item1 == -1 ? k : crossing.Item1, k, middle
                                 );
                             }
                         }
                     }
-                    if (iItem.Item1 != -1) {
+                    if (crossing.Item1 != -1) {
                         // The crossing tag flips against the previous entry: it is -1 after an
                         // inside vertex, or when starting with an inside vertex, and 1 otherwise.
-                        int sign = setted.Count > 0 ? 
-                            (setted[setted.Count - 1].Item2 == 0 ? -1 : 1) : 
+                        int sign = tagged.Count > 0 ? 
+                            (tagged[tagged.Count - 1].Item2 == 0 ? -1 : 1) : 
                             (inWindow ? -1 : 1);
-                        setted.Add(Tuple.Create<IMapPoint, int>(
-                            _GetCrossPoint(_edges[iItem.Item1], segment),
+                        tagged.Add(Tuple.Create<IMapPoint, int>(
+                            _GetCrossPoint(_edges[crossing.Item1], segment),
                             sign
                         ));
                     }
                     if (inWindow) {
-                        setted.Add(Tuple.Create<IMapPoint, int>(
+                        tagged.Add(Tuple.Create<IMapPoint, int>(
                             point.Local, 0
                         ));
-                    } else if (iItem.Item2 != -1) {
-                        setted.Add(Tuple.Create<IMapPoint, int>(
-                            _GetCrossPoint(_edges[iItem.Item2], segment), 
-                            -1 * setted[setted.Count - 1].Item2
+                    } else if (crossing.Item2 != -1) {
+                        tagged.Add(Tuple.Create<IMapPoint, int>(
+                            _GetCrossPoint(_edges[crossing.Item2], segment), 
+                            -1 * tagged[tagged.Count - 1].Item2
                         ));
                     }
                 }
             }
-            List<IMapPoint> result = setted.Select(x => x.Item1).ToList();
+            List<IMapPoint> result = tagged.Select(x => x.Item1).ToList();
             int skip = 0;
-            for (int j = 0; j < setted.Count; j++) {
-                if (setted[j].Item2 == -1) {
-                    // skip counts nulls already inserted, so the index stays aligned with setted.
+            for (int j = 0; j < tagged.Count; j++) {
+                if (tagged[j].Item2 == -1) {
+                    // skip counts nulls already inserted, so the index stays aligned with tagged.
                     // At index 0 the null goes before the entry, elsewhere after it.
                     result.Insert(j + skip + (j == 0 ? 0 : 1), null);
                     skip++;
