@@ -45,10 +45,9 @@ internal class JsonApi {
             AsyncCallback rpc_handler = state => {
                 // эта функция выполняется парралельно и специфицно, как и jsonrpc-lib в целом
                 var result = state as JsonRpcStateAsync;
-                string responce = result.Result;
                 StreamWriter writer = result.AsyncState as StreamWriter;
                 lock (writer) {
-                    writer.WriteLine(responce);
+                    writer.WriteLine(result.Result);
                     writer.Flush();
                 }
             };
@@ -111,9 +110,9 @@ internal class JsonApi {
 
         // Forces a collection after the layer is disposed, so COM objects tied to the map are
         // released promptly.
-        System.GC.SuppressFinalize(this);
-        System.GC.Collect();
-        System.GC.WaitForPendingFinalizers();
+        GC.SuppressFinalize(this);
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
     }
 }
 }

@@ -129,7 +129,7 @@ internal sealed class KmlData : Data {
     {
         var result = new Style();
 
-        // <styleUrl>#red_line<styyleUrl/>
+        // <styleUrl>#red_line</styleUrl>
         XElement styleUrl = _FindElement("styleUrl", node);
         if (null == styleUrl) return result;
         // styleUrl usually references a local style as "#id"; the hash is dropped before looking

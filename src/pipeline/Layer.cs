@@ -62,7 +62,7 @@ internal sealed class Layer : Control, IPluginCustomDrawLayer, ILayer, IChildCon
         // Ratio of visible area to the full map extent; for example, a view covering a quarter of
         // the width and height gives 0.0625.
         _painter.Scale = visible_area.Width * visible_area.Height / (whole_earth.Width * whole_earth.Height);
-        _painter.Hdc = (System.IntPtr)device.SafeDC;
+        _painter.Hdc = (IntPtr)device.SafeDC;
         // Passing the cached ContentIds array itself takes the fast path in Find that returns the
         // indexed elements.
         var target = Data.Find(Data.ContentIds);

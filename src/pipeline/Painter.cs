@@ -73,12 +73,12 @@ namespace pipeline
 
         public static Point ImageOffset(Image image)
         {
-            var result = System.Drawing.Point.Empty;
+            var result = Point.Empty;
             var size = image.Size;
 
             // Integer division truncates toward zero, so a 33 by 20 image gives (-16, -10).
             result.X = -size.Width / 2;
-            result.Y = -image.Size.Height / 2;
+            result.Y = -size.Height / 2;
 
             return result;
         }

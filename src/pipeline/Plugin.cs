@@ -144,7 +144,7 @@ namespace pipeline
             "\r\n                                                    <grym_plugin_info>\r\n                                                        <name>Pipeline v{0}</name>\r\n                                                        <supported_languages>\r\n                                                            <language>ru</language>\r\n                                                        </supported_languages>\r\n                                                        <requirements>\r\n                                                            <requirement_api>API-1.4</requirement_api>\r\n                                                        </requirements>\r\n                                                    </grym_plugin_info>";
 
 
-        private GrymCore.IGrym _grym;
+        private IGrym _grym;
         private PluginEngine _engine;
         private RegistryKey _regKey = Registry.CurrentUser.CreateSubKey(_REG_KEY);
         private JsonApi _api = new JsonApi();
